@@ -108,8 +108,8 @@ namespace DNSLibrary
                 return;
             }
 
-            if (!int.TryParse(value.ToString(), out var resBool)) return;
-            _recursion = Convert.ToBoolean(resBool);
+            if (!int.TryParse(value.ToString(), out var intValue)) return;
+            _recursion = Convert.ToBoolean(intValue);
         }
 
         /// <summary>
@@ -134,8 +134,8 @@ namespace DNSLibrary
                 return;
             }
 
-            if (!int.TryParse(value.ToString(), out var resBool)) return;
-            _tcpfallback = Convert.ToBoolean(resBool);
+            if (!int.TryParse(value.ToString(), out var intValue)) return;
+            _tcpfallback = Convert.ToBoolean(intValue);
         }
 
         /// <summary>
@@ -151,8 +151,8 @@ namespace DNSLibrary
                 return;
             }
 
-            if (!int.TryParse(value.ToString(), out var resBool)) return;
-            _tcponly = Convert.ToBoolean(resBool);
+            if (!int.TryParse(value.ToString(), out var intValue)) return;
+            _tcponly = Convert.ToBoolean(intValue);
         }
 
         public int GetTimeout()
@@ -617,8 +617,8 @@ namespace DNSLibrary
                 });
 
             // Text that is not an IP address returns an empty string before any query is sent.
-            if (!IPAddress.TryParse(ipaddress, out var ipaddressaux)) return string.Empty;
-            var dnsResult = _lookupClient.QueryReverse(ipaddressaux);
+            if (!IPAddress.TryParse(ipaddress, out var parsedIpAddress)) return string.Empty;
+            var dnsResult = _lookupClient.QueryReverse(parsedIpAddress);
             // Returns null when no PTR record comes back. Only the first name is used.
             return !dnsResult.HasError ? dnsResult.Answers.PtrRecords().FirstOrDefault()?.PtrDomainName.ToString().TrimEnd('.') : string.Empty;
         }
@@ -629,8 +629,8 @@ namespace DNSLibrary
         /// </summary>
         public string FormatIPForRBL(string ipaddress)
         {
-            if (!IPAddress.TryParse(ipaddress, out var ipaddressaux)) return string.Empty;
-            switch (ipaddressaux.AddressFamily)
+            if (!IPAddress.TryParse(ipaddress, out var parsedIpAddress)) return string.Empty;
+            switch (parsedIpAddress.AddressFamily)
             {
                 case AddressFamily.InterNetwork:
                     // IPAddress.TryParse also accepts short forms such as "10", which means
@@ -640,11 +640,11 @@ namespace DNSLibrary
                     {
                         // The parsed form is reversed, not the caller's text, so the octets come
                         // out in normalised decimal.
-                        return InterNetworkAsRevString(ipaddressaux.ToString());
+                        return InterNetworkAsRevString(parsedIpAddress.ToString());
                     }
                     break;
                 case AddressFamily.InterNetworkV6:
-                    return InterNetworkV6AsRevDottedString(ipaddressaux.ToString());
+                    return InterNetworkV6AsRevDottedString(parsedIpAddress.ToString());
             }
             return string.Empty;
         }
@@ -673,8 +673,8 @@ namespace DNSLibrary
         private static string ExpandIPv6Address(string address)
         {
             var expandedIPAddress = string.Empty;
-            var expandedIPAddress1 = string.Empty;
-            var expandedIPAddress2 = string.Empty;
+            var paddedIPAddress = string.Empty;
+            var embeddedIPv4AsHex = string.Empty;
 
             if (Regex.IsMatch(address, @"((25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)(\.(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)){3})"))
             {
@@ -683,9 +683,9 @@ namespace DNSLibrary
                 {
                     for (var i = 1; i < match.Groups.Count; i++)
                     {
-                        expandedIPAddress2 += ($"00{Convert.ToInt32(match.Groups[i].Value, 10):x}").Substring(Math.Max(0, ($"00{Convert.ToInt32(match.Groups[i].Value, 10):X}").Length - 2)) + (i == 2 ? ":" : "");
+                        embeddedIPv4AsHex += ($"00{Convert.ToInt32(match.Groups[i].Value, 10):x}").Substring(Math.Max(0, ($"00{Convert.ToInt32(match.Groups[i].Value, 10):X}").Length - 2)) + (i == 2 ? ":" : "");
                     }
-                    address = address.Replace(match.Value, expandedIPAddress2.ToLowerInvariant());
+                    address = address.Replace(match.Value, embeddedIPv4AsHex.ToLowerInvariant());
                 }
             }
 
@@ -698,19 +698,19 @@ namespace DNSLibrary
             else
             {
                 var parts = address.Split(new[] { "::" }, StringSplitOptions.None);
-                var count_ = 0;
+                var groupCount = 0;
                 for (var i = 0; i < parts.Length; i++)
                 {
                     // Counts the groups on both sides of "::". An empty side still counts as one
                     // group, and that empty group is padded to "0000" later. For example "::1"
                     // gives 1 + 1 = 2, so six zero groups are inserted.
-                    count_ += parts[i].Split(':').Length;
+                    groupCount += parts[i].Split(':').Length;
                 }
 
                 expandedIPAddress += $"{parts[0]}:";
                 // Fills the gap so the total comes to eight groups. For "2001:db8::1", 3 groups
                 // are present and 5 "0000" groups are added.
-                for (var i = 0; i < 8 - count_; i++)
+                for (var i = 0; i < 8 - groupCount; i++)
                 {
                     expandedIPAddress += "0000:";
                 }
@@ -726,9 +726,9 @@ namespace DNSLibrary
                 {
                     sections[i] = "0" + sections[i];
                 }
-                expandedIPAddress1 += i != 7 ? sections[i] + ":" : sections[i];
+                paddedIPAddress += i != 7 ? sections[i] + ":" : sections[i];
             }
-            return expandedIPAddress1;
+            return paddedIPAddress;
         }
 
         public string Help()
