@@ -217,7 +217,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -227,7 +227,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.A);
@@ -263,7 +263,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -273,7 +273,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.AAAA);
@@ -300,7 +300,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -310,7 +310,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.TXT);
@@ -342,7 +342,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -352,7 +352,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.MX);
@@ -392,7 +392,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -402,7 +402,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.MX);
@@ -431,7 +431,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -441,7 +441,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.CNAME);
@@ -461,7 +461,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -471,7 +471,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.NS);
@@ -499,7 +499,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -509,7 +509,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.SOA);
@@ -536,7 +536,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -546,7 +546,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.SRV);
@@ -570,7 +570,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -580,7 +580,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.CAA);
@@ -603,7 +603,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -613,7 +613,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = _tcponly != true ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
                 });
 
             // Text that is not an IP address returns an empty string before any query is sent.
