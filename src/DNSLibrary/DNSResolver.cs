@@ -39,7 +39,7 @@ namespace DNSLibrary
         private bool _recursion = true;
 
         private bool _tcpfallback = true;
-        private int _ednspacketsize = 4096;
+        private int _ednspacketsize = DnsQueryOptions.MaximumBufferSize;
 
         private LookupClient _lookupClient;
 
@@ -119,7 +119,8 @@ namespace DNSLibrary
         {
             if (!int.TryParse(value, out var newValue)) return;
             // 512 and below become 512, and above 4096 becomes 4096.
-            _ednspacketsize = newValue > 4096 ? 4096 : newValue <= 512 ? 512 : newValue;
+            _ednspacketsize = newValue > DnsQueryOptions.MaximumBufferSize ? DnsQueryOptions.MaximumBufferSize
+                : newValue <= DnsQueryOptions.MinimumBufferSize ? DnsQueryOptions.MinimumBufferSize : newValue;
         }
 
         /// <summary>
@@ -217,7 +218,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -227,7 +228,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.A);
@@ -263,7 +264,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -273,7 +274,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.AAAA);
@@ -300,7 +301,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -310,7 +311,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.TXT);
@@ -342,7 +343,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -352,7 +353,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.MX);
@@ -392,7 +393,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -402,7 +403,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.MX);
@@ -431,7 +432,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -441,7 +442,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.CNAME);
@@ -461,7 +462,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -471,7 +472,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.NS);
@@ -499,7 +500,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -509,7 +510,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.SOA);
@@ -536,7 +537,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -546,7 +547,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.SRV);
@@ -570,7 +571,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -580,7 +581,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             var dnsResult = _lookupClient.Query(domain, QueryType.CAA);
@@ -603,7 +604,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 })
                 : new LookupClient(new LookupClientOptions
                 {
@@ -613,7 +614,7 @@ namespace DNSLibrary
                     Retries = _retries,
                     UseTcpOnly = _tcponly,
                     UseTcpFallback = !_tcponly && _tcpfallback,
-                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : 512
+                    ExtendedDnsBufferSize = !_tcponly ? _ednspacketsize : DnsQueryOptions.MinimumBufferSize
                 });
 
             // Text that is not an IP address returns an empty string before any query is sent.
