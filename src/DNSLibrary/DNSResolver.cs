@@ -362,7 +362,7 @@ namespace DNSLibrary
                 var stringBuilder = new StringBuilder();
                 // Sorted by preference, lowest first. OrderBy is stable, so equal preferences keep
                 // answer order.
-                foreach (var entry in dnsResult.Answers.MxRecords().ToList().OrderBy(obj => obj.Preference))
+                foreach (var entry in dnsResult.Answers.MxRecords().OrderBy(obj => obj.Preference))
                 {
                     stringBuilder.AppendFormat("{0}{1}", entry.Exchange.ToString().TrimEnd('.'),
                                                Environment.NewLine);
@@ -418,7 +418,7 @@ namespace DNSLibrary
             {
                 return 0;
             }
-            return dnsResult.Answers.MxRecords().ToList().Count;
+            return dnsResult.Answers.MxRecords().Count();
         }
 
         public string CNAME(string domain)
